@@ -90,10 +90,10 @@ namespace ZenraTec
             string temp = "";
             for (int q=0; q< numberString.Length; q++)
             {
-                // Any character other than a digit or sign, not only the source decimal point,
-                // becomes the local decimal character. For "1.5" with local "," the text parsed is
-                // "1,5"; for "1e5" it is "1,5" as well.
-                if("0123456789+-".Contains(numberString.Substring(q,1)))
+                // Any character other than a digit, sign or exponent, not only the source decimal
+                // point, becomes the local decimal character. For "1.5" with local "," the text
+                // parsed is "1,5"; "1e5" is kept as it is.
+                if("0123456789+-eE".Contains(numberString.Substring(q,1)))
                 {
                     temp+= numberString.Substring(q, 1);
                 }
@@ -115,7 +115,7 @@ namespace ZenraTec
             string temp = "";
             for (int q = 0; q < numberString.Length; q++)
             {
-                if ("0123456789+-".Contains(numberString.Substring(q, 1)))
+                if ("0123456789+-eE".Contains(numberString.Substring(q, 1)))
                 {
                     temp += numberString.Substring(q, 1);
                 }
@@ -135,7 +135,7 @@ namespace ZenraTec
             string temp = "";
             for (int q = 0; q < numberString.Length; q++)
             {
-                if ("0123456789+-".Contains(numberString.Substring(q, 1)))
+                if ("0123456789+-eE".Contains(numberString.Substring(q, 1)))
                 {
                     temp += numberString.Substring(q, 1);
                 }
@@ -155,7 +155,7 @@ namespace ZenraTec
             string temp = "";
             for (int q = 0; q < numberString.Length; q++)
             {
-                if ("0123456789+-".Contains(numberString.Substring(q, 1)))
+                if ("0123456789+-eE".Contains(numberString.Substring(q, 1)))
                 {
                     temp += numberString.Substring(q, 1);
                 }
@@ -220,7 +220,9 @@ namespace ZenraTec
                     {
                         // Outside a string every character is copied; a string's contents are
                         // dropped and "{Blah}" is put after its opening quote, so a colon or digit
-                        // inside a key or value never reaches the detection below.
+                        // inside a key or value never reaches the detection below. An escaped
+                        // character, a quote among them, is dropped with its backslash.
+                        if (stringMode && json.Substring(q, 1) == "\\") { q++; continue; }
                         if (!stringMode) { editedJson += json.Substring(q, 1); }
                         if ((json.Substring(q, 1) == "\""))
                         {
@@ -232,9 +234,10 @@ namespace ZenraTec
                     mapping.source.listCharacter = "";
                     mapping.source.listCharacter = editedJson.Substring(editedJson.IndexOf(":") + 1).Trim();
                     // Skips forward colon by colon until a value that starts with a quote, which
-                    // is a string value; if no colon is left, the list character is empty and the
-                    // current culture's separator is used instead.
-                    while (!mapping.source.listCharacter.StartsWith("\""))
+                    // is a string value, and is not the last member of its object; if no colon is
+                    // left, the list character is empty and the current culture's separator is
+                    // used instead.
+                    while (!mapping.source.listCharacter.StartsWith("\"") || mapping.source.listCharacter.Substring("\"{Blah}\"".Length).Trim().StartsWith("}"))
                     {
                         if (mapping.source.listCharacter.IndexOf(":") > 0)
                         {
@@ -288,6 +291,9 @@ namespace ZenraTec
                             testValue = (testValue.IndexOf(mapping.source.listCharacter) > -1 ? testValue.Substring(0, testValue.IndexOf(mapping.source.listCharacter)) : testValue);
                             testValue = (testValue.IndexOf("}") > -1 ? testValue.Substring(0, testValue.IndexOf("}")) : testValue);
                             testValue = (testValue.IndexOf("]") > -1 ? testValue.Substring(0, testValue.IndexOf("]")) : testValue);
+                            // Spaces and line breaks of pretty-printed JSON after the number are not
+                            // part of it.
+                            testValue = testValue.Trim();
 
                             // Starts at 1 so a leading sign is not taken as the decimal character;
                             // the first other non-digit character wins. A whole number such as 42
@@ -329,9 +335,14 @@ namespace ZenraTec
                     for (int q = 0; q < json.Length; q++)
                     {
                         // Quotes switch string mode, so characters inside keys and string values
-                        // are never replaced. An escaped quote inside a string also switches the
-                        // mode, because no escape is checked.
-                        if(json.Substring(q,1)=="\"")
+                        // are never replaced. An escaped character inside a string, a quote among
+                        // them, is copied with its backslash and does not switch the mode.
+                        if (stringMode && json.Substring(q, 1) == "\\" && q + 1 < json.Length)
+                        {
+                            editedJson += json.Substring(q, 2);
+                            q++;
+                        }
+                        else if(json.Substring(q,1)=="\"")
                         {
                             stringMode = !stringMode;
                             editedJson += json.Substring(q, 1);

@@ -63,6 +63,11 @@ namespace ZenraTec.Tests
             Assert.Equal(";", detected.source.listCharacter);
             Assert.Equal(SmartConvert.mapping.local.fractionalCharacter, detected.local.fractionalCharacter);
             Assert.Equal(SmartConvert.mapping.local.listCharacter, detected.local.listCharacter);
+
+            // A string value that ends its object, an escaped quote and pretty-printing.
+            detected = SmartConvert.Json.JsonDetect("{\"o\": {\"a\": \"x\\\", 1.5\"}; \"b\": \"y\"; \"c\": {\n  \"d\": 3\n}; \"e\": 12,5}");
+            Assert.Equal(",", detected.source.fractionalCharacter);
+            Assert.Equal(";", detected.source.listCharacter);
         }
 
         [Fact]
@@ -73,6 +78,7 @@ namespace ZenraTec.Tests
             string local = SmartConvert.Json.JsonChangeLocale(source, toLocal);
             Assert.Equal("{\"a,b;c\": \"1,5; 2\", \"d\": 12.5, \"e\": [1, 2]}", local);
             Assert.Equal(source, SmartConvert.Json.JsonChangeLocale(local, toLocal.Reverse()));
+            Assert.Equal("{\"a\": \"x\\\"1,5; 2\", \"b\": 1.5}", SmartConvert.Json.JsonChangeLocale("{\"a\": \"x\\\"1,5; 2\"; \"b\": 1,5}", toLocal));
         }
 
         [Fact]
