@@ -203,9 +203,9 @@ namespace ZenraTec
             {
                 // Built by hand: a quote or backslash used as a separator would be placed in the
                 // JSON text unescaped.
-                string mapping = "{ \"Source\": {\"List\": \"" + SmartConvert.mapping.source.listCharacter + "\", \"Number\": \"" + SmartConvert.mapping.source.fractionalCharacter + "\"}, \"Local\": {\"List\": \"" + SmartConvert.mapping.local.listCharacter + "\", \"Number\": \"" + SmartConvert.mapping.local.fractionalCharacter + "\"} }";
-                if (loggingFlowCallback != null) { loggingFlowCallback("SmartConvert: " + mapping); }
-                return mapping;
+                string info = "{ \"Source\": {\"List\": \"" + mapping.source.listCharacter + "\", \"Number\": \"" + mapping.source.fractionalCharacter + "\"}, \"Local\": {\"List\": \"" + mapping.local.listCharacter + "\", \"Number\": \"" + mapping.local.fractionalCharacter + "\"} }";
+                if (loggingFlowCallback != null) { loggingFlowCallback("SmartConvert: " + info); }
+                return info;
             }
          
             public static RegionMapping JsonDetect(string json)
