@@ -231,7 +231,6 @@ namespace ZenraTec
                         }
                     }
 
-                    mapping.source.listCharacter = "";
                     mapping.source.listCharacter = editedJson.Substring(editedJson.IndexOf(":") + 1).Trim();
                     // Skips forward colon by colon until a value that starts with a quote, which
                     // is a string value, and is not the last member of its object; if no colon is
@@ -260,7 +259,7 @@ namespace ZenraTec
                     }
                     else
                     {
-                        mapping.source.listCharacter = System.Globalization.CultureInfo.CurrentCulture.TextInfo.ListSeparator;
+                        mapping.source.listCharacter = CultureInfo.CurrentCulture.TextInfo.ListSeparator;
                     }
                     if (loggingFlowCallback != null) { loggingFlowCallback("SmartConvert: Json File List Separator Is '" + mapping.source.listCharacter + "'"); }
 
@@ -300,7 +299,7 @@ namespace ZenraTec
                             // gives nothing, and the search moves on to the next colon.
                             for (int q=1; q<testValue.Length; q++)
                             {
-                                if (!"01234567890+-".Contains(testValue.Substring(q,1)))
+                                if (!"0123456789+-".Contains(testValue.Substring(q,1)))
                                 {
                                     mapping.source.fractionalCharacter = testValue.Substring(q, 1);
                                     break;
